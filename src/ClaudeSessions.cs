@@ -318,3 +318,8 @@ static class ClaudeSessions
 
     sealed record Transcript(string? Folder, string? Name, bool HasTurns);
 }
+
+/// <summary>
+/// The conversation a running Claude process reports as its own: its id, its name and its folder.
+/// </summary>
+sealed record ClaudeActivity(string Id, string? Name, string? Directory);

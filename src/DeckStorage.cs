@@ -1,5 +1,6 @@
 using Deck.Foundation;
 using System.IO;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -291,4 +292,15 @@ internal sealed partial class DeckState : IDisposable
     /// Releasing the lease lets a later launch claim this workspace.
     /// </summary>
     public void Dispose() => lease.Dispose();
+    /// <summary>
+    /// Written beside the file first, then swapped in one step, so a reader sees the old text or
+    /// the new one, never half a file.
+    /// </summary>
+    internal static void AtomicWrite(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var temp = Path.Combine(Path.GetDirectoryName(path)!, $".{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
+        File.WriteAllText(temp, text, new UTF8Encoding(false));
+        File.Move(temp, path, overwrite: true);
+    }
 }

@@ -80,7 +80,7 @@ public sealed class SelfUpdate {
 		// Index 1, Cancel, is the default. Only choosing index 0 opens the installer link, or the
 		// download page when there is none.
 		var alert = new AlertDialog(Strings.Update_FailedTitle, Strings.Update_FailedText,
-			new[] { Strings.Update_Download, Strings.Common_Cancel }, defaultIndex: 1, title: Strings.Update_WindowTitle);
+			new[] { Strings.Update_Download, Strings.Common_Cancel }, cancel: 1, defaultButton: 1, title: Strings.Update_WindowTitle);
 		if (await alert.Present() == 0) ThisPC.Open(update.Installer?.File ?? update.Download);
 	}
 }

@@ -274,7 +274,7 @@ public sealed class UpdateNotifier
         Deck.Resources.Strings.Update_Title,
         string.Format(Deck.Resources.Strings.Update_Text, stored, Deck.Foundation.AppInfo.Version),
         new[] { Deck.Resources.Strings.Update_Download, Deck.Resources.Strings.Update_WhatsNew, Deck.Resources.Strings.Update_Later },
-        cancel: 2, focus: 0, windowTitle: Deck.Resources.Strings.Update_WindowTitle);
+        cancel: 2, defaultButton: 0, title: Deck.Resources.Strings.Update_WindowTitle);
     }
     else
     {
@@ -284,12 +284,12 @@ public sealed class UpdateNotifier
             string.Format(Deck.Resources.Strings.Update_CriticalTitle, stored),
             string.Format(Deck.Resources.Strings.Update_CriticalText, Deck.Foundation.AppInfo.Version),
             new[] { Deck.Resources.Strings.Update_Install, Deck.Resources.Strings.Update_WhatsNew, Deck.Resources.Strings.Update_Later },
-            cancel: 2, focus: 0, windowTitle: Deck.Resources.Strings.Update_WindowTitle)
+            cancel: 2, defaultButton: 0, title: Deck.Resources.Strings.Update_WindowTitle)
         : new AlertDialog(
             string.Format(Deck.Resources.Strings.Update_InstallTitle, stored),
             string.Format(Deck.Resources.Strings.Update_InstallText, Deck.Foundation.AppInfo.Version),
             new[] { Deck.Resources.Strings.Update_Install, Deck.Resources.Strings.Update_WhatsNew, Deck.Resources.Strings.Update_Later },
-            cancel: 2, focus: 0, windowTitle: Deck.Resources.Strings.Update_WindowTitle);
+            cancel: 2, defaultButton: 0, title: Deck.Resources.Strings.Update_WindowTitle);
     }
     // The index follows the button array: 0 is download or install, 1 the notes, and any other
     // answer does nothing.
@@ -345,7 +345,7 @@ public sealed class UpdateNotifier
       await new AlertDialog(
         title,
         text,
-        new[] { Deck.Resources.Strings.Update_OK }, cancel: 0, focus: 0, windowTitle: Deck.Resources.Strings.Update_WindowTitle).Present();
+        new[] { Deck.Resources.Strings.Update_OK }, cancel: 0, defaultButton: 0, title: Deck.Resources.Strings.Update_WindowTitle).Present();
     }
     finally
     {

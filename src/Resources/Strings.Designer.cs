@@ -815,9 +815,9 @@ namespace Deck.Resources {
             }
         }
         
-        public static string Update_RestartAEShot {
+        public static string Update_RestartBelsaRel {
             get {
-                return ResourceManager.GetString("Update_RestartAEShot", resourceCulture);
+                return ResourceManager.GetString("Update_RestartBelsaRel", resourceCulture);
             }
         }
         

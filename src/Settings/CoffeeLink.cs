@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Deck.Foundation;
 using Deck.Resources;
+using Path = System.Windows.Shapes.Path;
 
 namespace Deck.Settings;
 
