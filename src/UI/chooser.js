@@ -59,7 +59,7 @@ function drawChooser(pane) {
   c.settingsBox = h('div', { className: 'settings' });
   const action = cloudChoice(c) ? T('Web_Open') : RESUME.includes(profile) ? T('Web_Resume')
     : ACTIONS[profile] ? T(ACTIONS[profile]) : T('Web_OpenProfile', title(profile));
-  pane.chooser.replaceChildren(
+  fill(pane.chooser,
     h('header', {}, h('h2', { textContent: T('Web_ChooseProfile') }),
       button('gear', T('Web_Settings'), () => post({ type: 'openSettings' }), T('Web_Settings'))),
     h('div', { className: 'columns' },
@@ -148,7 +148,7 @@ function sessions(pane) {
     post(clean({ type: 'listSessions', profile: c.profile, requestId, directory: c.folder.trim() }));
   }
   const list = c.list, found = list.sessions;
-  c.sessionsBox.replaceChildren(h('h3', { textContent: T('Web_LocalSessions') }),
+  fill(c.sessionsBox, h('h3', { textContent: T('Web_LocalSessions') }),
     !found ? note('Web_LoadingSessions')
       : list.message ? [h('p', { className: 'error', textContent: list.message }),
         button(null, T('Web_TryAgain'), () => { c.list = null; sessions(pane); }, T('Web_TryAgain'))]
@@ -188,7 +188,7 @@ function drawCloud(pane) {
   if (!box) return;
   const head = h('h3', { textContent: T('Web_CloudTasks') });
   if (!cloud) {
-    box.replaceChildren(head, button(null, T('Web_BrowseCloud'), () => browseCloud(pane), T('Web_BrowseCloud')));
+    fill(box, head, button(null, T('Web_BrowseCloud'), () => browseCloud(pane), T('Web_BrowseCloud')));
     return;
   }
   const open = task => {
@@ -196,7 +196,7 @@ function drawCloud(pane) {
     post({ type: 'openCloudSession', requestId: cloud.requestId, id: task.id });
     drawCloud(pane);
   };
-  box.replaceChildren(h('header', {}, head, button('close', T('Web_Close'), () => { leaveCloud(pane); drawCloud(pane); })),
+  fill(box, h('header', {}, head, button('close', T('Web_Close'), () => { leaveCloud(pane); drawCloud(pane); })),
     cloud.items.length ? h('ul', { className: 'list', 'aria-label': T('Web_SelectTask') }, cloud.items.map(task => h('li', {},
       h('button', { type: 'button', title: T('Web_OpenInCodex'), onclick: () => open(task) },
         h('span', { textContent: task.name || T('Web_UntitledTask') }),
@@ -234,7 +234,7 @@ function drawSettings(pane) {
         onclick: () => browse(pane, { key: field, profile }, value(key, saved)) }));
   };
   const row = (label, ...parts) => h('label', { className: 'field' }, h('span', { textContent: label }), parts);
-  box.replaceChildren(
+  fill(box,
     row(T('Web_DefaultConsole'), select('defaultProfile', CONSOLES.map(id => [id, title(id)])), error('defaultProfile')),
     row(T('Web_StartupFolder'), folder('defaultDirectory', settings.defaultDirectory, null, T('Web_BrowseStartupFolder'), T('Web_StartupFolder')),
       error('defaultDirectory')),

@@ -13,6 +13,12 @@ const $ = id => document.getElementById(id);
 // Drops empty fields, so a start or a layout leaf carries only what it has.
 const clean = object => Object.fromEntries(Object.entries(object).filter(([, v]) => v != null && v !== ''));
 
+// Sets a node's children, leaving out the empty ones that conditions give.
+function fill(node, ...children) {
+  node.replaceChildren(...children.flat(Infinity).filter(child => child != null && child !== false && child !== ''));
+  return node;
+}
+
 function h(tag, props, ...children) {
   const node = document.createElement(tag);
   for (const [key, value] of Object.entries(props ?? {})) {
@@ -21,8 +27,7 @@ function h(tag, props, ...children) {
     else if (key.includes('-') || key === 'role') node.setAttribute(key, value);
     else node[key] = value;
   }
-  node.append(...children.flat(2).filter(child => child != null && child !== false));
-  return node;
+  return fill(node, ...children);
 }
 
 const ICONS = {
@@ -227,7 +232,7 @@ function start(pane) {
 // The line at the foot of a pane: starting, an exit or an error, with Restart once it has ended.
 function status(pane, text, restart) {
   pane.bar.hidden = !text;
-  pane.bar.replaceChildren(h('span', { textContent: text ?? '' }),
+  fill(pane.bar, h('span', { textContent: text ?? '' }),
     restart && button(null, T('Web_RestartProfile', title(pane.profile)), () => start(pane), T('Web_Restart')),
     text && pane.state !== 'starting' && button('close', T('Web_Close'), () => status(pane)));
 }
@@ -287,7 +292,7 @@ function watch(pane) {
 function render() {
   document.body.classList.toggle('vertical', vertical);
   const ws = workspaces[current], tab = currentTab();
-  $('panes').replaceChildren(
+  fill($('panes'),
     !ws ? empty('Web_NoOpenWorkspaces', 'Web_NewWorkspace', () => command('add'))
       : !tab ? empty('Web_NoOpenTabs', 'Web_NewTab', () => command('newTab'))
         : build(tab.root));
@@ -337,6 +342,7 @@ function divider(node, box, first, second) {
 function dragger(handle, move) {
   handle.onpointerdown = e => {
     e.preventDefault();
+    handle.focus();
     handle.setPointerCapture(e.pointerId);
     handle.onpointermove = move;
   };
@@ -352,7 +358,7 @@ function setSidebar(width) {
 
 function renderTabs() {
   const ws = workspaces[current];
-  $('tablist').replaceChildren(...(ws?.tabs ?? []).map((tab, i) => {
+  fill($('tablist'), ...(ws?.tabs ?? []).map((tab, i) => {
     const name = tabName(tab), selected = i === ws.tab;
     const label = h('span', { className: 'name', textContent: name, title: name });
     const rename = () => renameTab(label, tab);
@@ -391,7 +397,7 @@ function renameTab(label, tab) {
 function toast(message) {
   const box = $('toast');
   box.hidden = false;
-  box.replaceChildren(h('span', { textContent: message }), button('close', T('Web_Close'), () => { box.hidden = true; }));
+  fill(box, h('span', { textContent: message }), button('close', T('Web_Close'), () => { box.hidden = true; }));
 }
 
 // Asks in a dialog; resolves true (or the field's text, with a field) when accepted, else null.
@@ -399,7 +405,7 @@ function ask(message, accept, field, fieldLabel) {
   const dialog = $('ask');
   const input = field != null && h('input', { value: field, 'aria-label': fieldLabel });
   const ok = h('button', { value: 'ok', className: 'primary', textContent: accept });
-  dialog.replaceChildren(h('form', { method: 'dialog' }, h('p', { textContent: message }),
+  fill(dialog, h('form', { method: 'dialog' }, h('p', { textContent: message }),
     input && h('label', { className: 'field' }, h('span', { textContent: fieldLabel }), input),
     h('div', { className: 'buttons' }, ok, h('button', { value: 'cancel', textContent: T('Web_Cancel') }))));
   dialog.returnValue = '';
@@ -646,7 +652,7 @@ window.addEventListener('DOMContentLoaded', () => {
     button('right', T('Web_SplitRightTitle'), () => command('splitRight')),
     button('down', T('Web_SplitDownTitle'), () => command('splitDown')));
   applyTheme();
-  if (!webview) { $('panes').replaceChildren(h('p', { className: 'empty', textContent: T('Web_OpenDeckToRun') })); return; }
+  if (!webview) { fill($('panes'), h('p', { className: 'empty', textContent: T('Web_OpenDeckToRun') })); return; }
   webview.addEventListener('message', e => handlers[e.data?.type]?.(e.data));
   post({ type: 'ready' });
 });

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Deck.Direct;
 using Deck.Foundation;
 
@@ -13,7 +12,7 @@ public sealed class InstallCounterTests : IDisposable {
 
     static readonly Version App = new(1, 4, 2, 7), Windows = new(10, 0, 26100, 0);
 
-    readonly HttpListener server = new();
+    readonly LocalServer server;
     readonly HttpClient http = new();
     readonly List<string> posts = [];
     readonly Uri address;
@@ -21,39 +20,21 @@ public sealed class InstallCounterTests : IDisposable {
     HttpStatusCode status = HttpStatusCode.NoContent;
 
     public InstallCounterTests() {
-        address = new Uri($"http://127.0.0.1:{FreePort()}/api/v1/installs");
-        server.Prefixes.Add(address.GetLeftPart(UriPartial.Authority) + "/");
-        server.Start();
-        _ = Serve();
+        // Records each request as "METHOD path type body" and answers with the current status.
+        server = new LocalServer(request => {
+            using (var reader = new StreamReader(request.InputStream))
+                lock (posts) posts.Add($"{request.HttpMethod} {request.Url!.AbsolutePath} {request.ContentType} {reader.ReadToEnd()}");
+            return ((int)status, []);
+        });
+        address = new Uri(server.Address, "api/v1/installs");
         Preferences.Shared.CountInstallation = true;
         Preferences.Shared.InstallId = "";
     }
 
     public void Dispose() {
-        server.Close();
+        server.Dispose();
         http.Dispose();
         Preferences.Shared.CountInstallation = true;
-    }
-
-    static int FreePort() {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    // Records each request as "METHOD path type body" and answers with the current status.
-    async Task Serve() {
-        while (true) {
-            HttpListenerContext context;
-            try { context = await server.GetContextAsync(); } catch (Exception) { return; }
-            var request = context.Request;
-            using (var reader = new StreamReader(request.InputStream))
-                lock (posts) posts.Add($"{request.HttpMethod} {request.Url!.AbsolutePath} {request.ContentType} {reader.ReadToEnd()}");
-            context.Response.StatusCode = (int)status;
-            context.Response.Close();
-        }
     }
 
     InstallCounter Counter() => new(http, new InstallCountSettings(), clock, address, () => null);
@@ -100,7 +81,7 @@ public sealed class InstallCounterTests : IDisposable {
 
         // A server that cannot be reached is a failure, not an error.
         clock.Now = clock.Now.AddDays(1);
-        var closed = new InstallCounter(http, new InstallCountSettings(), clock, new Uri($"http://127.0.0.1:{FreePort()}/"), () => null);
+        var closed = new InstallCounter(http, new InstallCountSettings(), clock, new Uri($"http://127.0.0.1:{LocalServer.FreePort()}/"), () => null);
         Assert.False(await closed.SendIfDueAsync(App, Windows));
         Assert.Equal("2032-03-02", Preferences.Shared.LastInstallCount);
     }

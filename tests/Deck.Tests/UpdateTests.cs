@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Deck.Direct;
@@ -17,7 +16,7 @@ public class UpdateTests {
 
     [Fact]
     public async Task CheckAsync_FindsANewerReleaseAndItsInstaller() {
-        using var server = new Server(_ => (200, Encoding.UTF8.GetBytes(Answer("999.1"))));
+        using var server = new LocalServer(_ => (200, Encoding.UTF8.GetBytes(Answer("999.1"))));
         var check = await new UpdateChecker(new HttpClient(), server.Address).CheckAsync(UpdateNotifier.CurrentVersion, new Version(10, 0, 22631, 1), default);
 
         Assert.Equal(UpdateStatus.Available, check.Status);
@@ -32,7 +31,7 @@ public class UpdateTests {
     [Fact]
     public async Task CheckAsync_TellsUpToDateFromFailedAndOffline() {
         var answer = (200, Encoding.UTF8.GetBytes(Answer(Running)));
-        using var server = new Server(_ => answer);
+        using var server = new LocalServer(_ => answer);
         var checker = new UpdateChecker(new HttpClient(), server.Address);
         async Task<UpdateStatus> Status() => (await checker.CheckAsync(UpdateNotifier.CurrentVersion, new Version(10, 0), default)).Status;
 
@@ -44,14 +43,14 @@ public class UpdateTests {
         answer = (200, Encoding.UTF8.GetBytes("""{"version": "soon"}"""));
         Assert.Equal(UpdateStatus.Failed, await Status());
 
-        var nobody = new UpdateChecker(new HttpClient(), new Uri($"http://127.0.0.1:{FreePort()}/updates"));
+        var nobody = new UpdateChecker(new HttpClient(), new Uri($"http://127.0.0.1:{LocalServer.FreePort()}/updates"));
         Assert.Equal(UpdateStatus.Offline, (await nobody.CheckAsync(UpdateNotifier.CurrentVersion, new Version(10, 0), default)).Status);
     }
 
     [Fact]
     public async Task NotifierCheck_StoresTheReleaseAndClearsItWhenUpToDate() {
         var answer = Answer("999.1");
-        using var server = new Server(_ => (200, Encoding.UTF8.GetBytes(answer)));
+        using var server = new LocalServer(_ => (200, Encoding.UTF8.GetBytes(answer)));
         var notifier = new UpdateNotifier(new UpdateChecker(new HttpClient(), server.Address), () => false);
 
         await notifier.CheckAsync(false);
@@ -89,7 +88,7 @@ public class UpdateTests {
     public async Task DownloadAsync_KeepsASignedFile() {
         var bytes = RandomNumberGenerator.GetBytes(200_000);
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var server = new Server(_ => (200, bytes));
+        using var server = new LocalServer(_ => (200, bytes));
         var progress = new LastProgress();
 
         var path = await new UpdateDownloader(new HttpClient(), key.ExportSubjectPublicKeyInfo())
@@ -106,7 +105,7 @@ public class UpdateTests {
         var served = bytes;
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var server = new Server(_ => (200, served));
+        using var server = new LocalServer(_ => (200, served));
         var folder = TestData.NewFolder();
         var downloader = new UpdateDownloader(new HttpClient(), key.ExportSubjectPublicKeyInfo());
 
@@ -120,47 +119,11 @@ public class UpdateTests {
         Assert.Empty(Directory.GetFiles(folder));
     }
 
-    static UpdateInstaller Signed(Server server, byte[] bytes, ECDsa key) =>
+    static UpdateInstaller Signed(LocalServer server, byte[] bytes, ECDsa key) =>
         new(new Uri(server.Address, "Deck-Setup.exe"), bytes.Length, Convert.ToHexString(SHA256.HashData(bytes)), key.SignData(bytes, HashAlgorithmName.SHA256));
-
-    static int FreePort() {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     sealed class LastProgress : IProgress<double> {
         public double Value;
         public void Report(double value) => Value = value;
-    }
-
-    /// <summary>Answers every request on 127.0.0.1 with what <c>answer</c> gives at that moment.</summary>
-    sealed class Server : IDisposable {
-        readonly HttpListener _listener = new();
-        public Uri Address { get; }
-        public string LastQuery { get; private set; } = "";
-
-        public Server(Func<HttpListenerRequest, (int Status, byte[] Body)> answer) {
-            Address = new Uri($"http://127.0.0.1:{FreePort()}/");
-            _listener.Prefixes.Add(Address.AbsoluteUri);
-            _listener.Start();
-            _ = Task.Run(async () => {
-                try {
-                    while (true) {
-                        var context = await _listener.GetContextAsync();
-                        LastQuery = context.Request.Url!.Query;
-                        var (status, body) = answer(context.Request);
-                        context.Response.StatusCode = status;
-                        context.Response.ContentLength64 = body.Length;
-                        await context.Response.OutputStream.WriteAsync(body);
-                        context.Response.Close();
-                    }
-                } catch (Exception) { }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }
