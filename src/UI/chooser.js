@@ -36,7 +36,9 @@ function showChooser(pane) {
   pane.chooser = h('form', {
     className: 'chooser', onsubmit: e => {
       e.preventDefault();
-      if (document.activeElement === c.folderInput) c.folderInput.blur(); else launch(pane);
+      // Enter in a folder or a setting commits that field rather than starting the pane.
+      const field = document.activeElement;
+      if (field === c.folderInput || c.settingsBox.contains(field)) field.blur(); else launch(pane);
     },
   });
   pane.el.append(pane.chooser);

@@ -27,7 +27,7 @@ function h(tag, props, ...children) {
     else if (key.includes('-') || key === 'role') node.setAttribute(key, value);
     else node[key] = value;
   }
-  return fill(node, ...children);
+  return children.length ? fill(node, ...children) : node;
 }
 
 const ICONS = {
@@ -257,7 +257,7 @@ function activate(pane) {
 function focusActive() {
   const pane = activePane();
   if (!pane || $('ask').open) return;
-  if (pane.chooser) pane.chooser.querySelector('[aria-pressed=true]')?.focus();
+  if (pane.chooser) pane.chooser.querySelector(pane.pick.error ? '.details input' : '[aria-pressed=true]')?.focus();
   else pane.term.focus();
 }
 
@@ -368,6 +368,7 @@ function renderTabs() {
       onkeydown: e => { if (e.key === 'F2') rename(); else if (e.key === 'Enter') selectTab(i); },
     }, label, button('close', T('Web_CloseNamed', name), e => { e.stopPropagation(); closeTab(ws, i); }));
   }));
+  $('tablist').querySelector('[aria-selected=true]')?.scrollIntoView({ block: 'nearest', inline: 'nearest' });
   save();
 }
 
