@@ -10,7 +10,7 @@ namespace Deck.Foundation;
 /// <summary>
 /// The settings window's content: a sidebar with the small icon, the app's name and version over the
 /// list of sections, and the coffee link and a Close button at its foot; beside it, the selected
-/// section's page in a scroller. Each page is built the first time it is shown, then kept.
+/// section's page in a scroller. Each page is built anew each time it is shown.
 ///
 /// Its colours are SettingsPalette's, for the theme Fluent shows, and the accent keys that
 /// DeckLook.ApplyPanelAccent sets on it.
@@ -26,7 +26,6 @@ public sealed class SettingsPanel : Grid
         new PropertyMetadata(null, (panel, _) => ((SettingsPanel)panel).Paint()));
 
     private readonly IReadOnlyList<SettingsPage> _pages;
-    private readonly Dictionary<string, FrameworkElement> _built = [];
     private readonly Border _side;
     private readonly Border _host = new() { Padding = new(32, 24, 32, 32) };
     private readonly ScrollViewer _scroller;
@@ -128,7 +127,7 @@ public sealed class SettingsPanel : Grid
     public void FocusSections() => ((Sections.SelectedItem as UIElement) ?? Sections).Focus();
 
     /// <summary>
-    /// Shows the selected section's page, building it on its first showing, from the top.
+    /// Shows the selected section's page, built for this showing, from the top.
     /// </summary>
     private void Show()
     {
@@ -136,12 +135,7 @@ public sealed class SettingsPanel : Grid
         {
             return;
         }
-        var page = _pages[Sections.SelectedIndex];
-        if (!_built.TryGetValue(page.Id, out var body))
-        {
-            _built[page.Id] = body = page.Build();
-        }
-        _host.Child = body;
+        _host.Child = _pages[Sections.SelectedIndex].Build();
         _scroller.ScrollToTop();
     }
 
