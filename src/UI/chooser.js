@@ -1,7 +1,7 @@
 'use strict';
 // The new-tab chooser, shown in a new tab's pane: the profiles in their groups, the fields and the
 // folder a profile needs, the conversation pickers and Codex cloud tasks, and the page's settings.
-// Restored panes and splits start without it (deck.js).
+// Restored panes and splits start without it (deck.js), and come to it when their start is refused.
 
 const GROUPS = [
   ['Web_GroupLocal', ['powershell', 'cmd', 'claude-new', 'claude-resume', 'chatgpt-new', 'chatgpt-resume']],
@@ -26,11 +26,14 @@ const when = value => value ? new Date(value).toLocaleString(undefined, { dateSt
 const note = (key, className = 'note') => h('p', { className, textContent: T(key) });
 const cloudChoice = c => c.profile === 'claude-resume' && c.location === 'cloud';
 
-function showChooser(pane) {
+// A pane whose start was refused keeps its profile, folder and fields, with the window's error.
+function showChooser(pane, error) {
   const c = pane.pick ??= {
-    profile: settings.defaultProfile || 'powershell', folder: '', edited: false, host: '', source: '',
-    destination: '', id: '', location: 'local', errors: {}, drafts: {},
+    profile: pane.profile || settings.defaultProfile || 'powershell', folder: pane.directory ?? '',
+    edited: !!pane.directory, host: pane.host ?? '', source: pane.source ?? '', destination: pane.destination ?? '',
+    id: pane.sessionId ?? '', location: pane.cloudPicker ? 'cloud' : 'local', errors: {}, drafts: {},
   };
+  if (error) c.error = error;
   if (!c.edited) c.folder = folderFor(c.profile);
   pane.chooser?.remove();
   pane.chooser = h('form', {

@@ -1,5 +1,5 @@
 'use strict';
-// The terminal page that TerminalWindow hosts in WebView2 (its messages: ../shared/NOTES.md).
+// The terminal page that TerminalWindow hosts in WebView2 (its messages: src/TerminalWindow.cs).
 // Workspaces hold tabs, a tab holds a tree of split panes, and each pane is an xterm.js terminal
 // bound to one process of the window. Every text comes from window.deckTexts; chooser.js adds the
 // new-tab chooser.
@@ -607,15 +607,9 @@ const handlers = {
     if (!pane) return;
     if (pane.state !== 'starting') { status(pane, m.message, pane.state !== 'running'); return; }
     byId.delete(m.id);
-    if (pane.pick) {
-      // A start from the chooser goes back to it, with the window's message by the fields.
-      pane.state = 'choosing';
-      pane.pick.error = m.message;
-      showChooser(pane);
-    } else {
-      pane.state = 'failed';
-      status(pane, m.message, true);
-    }
+    // A refused start goes to the chooser, on the pane's profile, with the window's message by the fields.
+    pane.state = 'choosing';
+    showChooser(pane, m.message);
     renderTabs();
   },
   metadata(m) {
