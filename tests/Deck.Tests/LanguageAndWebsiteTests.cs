@@ -1,5 +1,8 @@
+using System.Collections;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Deck.Foundation;
+using Deck.Resources;
 
 namespace Deck.Tests;
 
@@ -14,6 +17,27 @@ public class LanguageAndWebsiteTests {
         Assert.Equal("zh-Hant", AppLanguage.Shown(C("zh-TW")));
         Assert.Equal("en", AppLanguage.Shown(C("pt-PT")));
         Assert.Equal("en", AppLanguage.Shown(CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void EachTranslationHasEveryKeyWithTheEnglishHolesAndCulturesFallBackThroughIt() {
+        static string Holes(string text) => string.Join(",", Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Order());
+        var english = Strings.ResourceManager.GetResourceSet(CultureInfo.InvariantCulture, true, false)!
+            .Cast<DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => (string)entry.Value!);
+        foreach (var (code, _) in AppLanguage.Languages.Where(language => language.Code != "en")) {
+            var own = Strings.ResourceManager.GetResourceSet(C(code), true, false);
+            Assert.True(own is not null, $"{code} has no strings table of its own");
+            foreach (var (key, text) in english) {
+                var translated = own.GetString(key);
+                Assert.True(translated is not null, $"{code} lacks {key}");
+                Assert.True(Holes(text) == Holes(translated), $"{code} {key}: holes {Holes(translated)}, English {Holes(text)}");
+            }
+        }
+        Assert.Equal(Strings.ResourceManager.GetResourceSet(C("de"), true, false)!.GetString("Menu_Settings"),
+            Strings.ResourceManager.GetString("Menu_Settings", C("de-CH")));
+        Assert.Equal(Strings.ResourceManager.GetResourceSet(C("zh-Hant"), true, false)!.GetString("Menu_Settings"),
+            Strings.ResourceManager.GetString("Menu_Settings", C("zh-TW")));
+        Assert.NotEqual(english["Menu_Settings"], Strings.ResourceManager.GetString("Menu_Settings", C("zh-TW")));
     }
 
     [Fact]
