@@ -15,7 +15,7 @@ public class DeckStateTests {
 
     [Fact]
     public void SaveSettingStoresEachFieldAndRefusesTheRest() {
-        File.Delete(DeckState.SettingsFile);
+        if (File.Exists(DeckState.SettingsFile)) File.Delete(DeckState.SettingsFile);
         var folder = TestData.NewFolder();
         Environment.SetEnvironmentVariable("DECK_TEST_FOLDER", folder);
         DeckState.SaveSetting("defaultProfile", null, Value("claude-new"));
