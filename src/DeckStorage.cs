@@ -115,7 +115,13 @@ internal sealed partial class DeckState : IDisposable
         {
             // The unreadable layout is copied aside under a unique name, and the workspace starts
             // empty.
-            File.Copy(layoutPath, layoutPath + "." + Guid.NewGuid().ToString("N") + ".invalid");
+            try { File.Copy(layoutPath, layoutPath + "." + Guid.NewGuid().ToString("N") + ".invalid"); }
+            catch
+            {
+                // The catch below does not see an exception thrown here.
+                lease.Dispose();
+                throw;
+            }
             Layout = null;
         }
         catch

@@ -1073,7 +1073,8 @@ internal sealed class TerminalWindow : Window
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
         catch (Exception error) { Send(new { type = "error", id, message = error.Message }); }
-        finally { pendingStarts.Remove(id); }
+        // A newer start for the same id may hold the entry by now; only this start's own is removed.
+        finally { if (pendingStarts.GetValueOrDefault(id) == cancellation) pendingStarts.Remove(id); }
     }
 
     private async Task ResolveCodexIdentity(string id)

@@ -336,7 +336,7 @@ public sealed class UpdateNotifier
       }
       catch (Exception) { check = new UpdateCheck(UpdateStatus.Failed); }
       // Any exception has already become Failed, so the menu always ends in a dialogue.
-      if (check.Status == UpdateStatus.Available)
+      if (check is { Status: UpdateStatus.Available, Update: not null })
       {
         Show();
         return;
@@ -360,7 +360,8 @@ public sealed class UpdateNotifier
   /// </summary>
   internal static (string Title, string Body) CheckResult(UpdateStatus status) => status switch
   {
-    UpdateStatus.UpToDate => (Deck.Resources.Strings.Update_UpToDateTitle,
+    // Available without a release is answered as UpToDate, as CheckAsync stores it.
+    UpdateStatus.UpToDate or UpdateStatus.Available => (Deck.Resources.Strings.Update_UpToDateTitle,
       string.Format(Deck.Resources.Strings.Update_UpToDateText, Deck.Foundation.AppInfo.Version)),
     UpdateStatus.Offline => (Deck.Resources.Strings.Update_CheckFailedTitle, Deck.Resources.Strings.Update_ErrorOffline),
     _ => (Deck.Resources.Strings.Update_CheckFailedTitle, Deck.Resources.Strings.Update_ErrorServer),
@@ -461,8 +462,8 @@ public sealed class UpdateNotifier
       // Failed and any status not named fall to the server error text.
       status.Text = check.Status switch
       {
-        UpdateStatus.Available => string.Format(Deck.Resources.Strings.Update_Available, Format(check.Update!.Version)),
-        UpdateStatus.UpToDate => string.Format(Deck.Resources.Strings.Update_UpToDate, Deck.Foundation.AppInfo.Version),
+        UpdateStatus.Available when check.Update is { } update => string.Format(Deck.Resources.Strings.Update_Available, Format(update.Version)),
+        UpdateStatus.UpToDate or UpdateStatus.Available => string.Format(Deck.Resources.Strings.Update_UpToDate, Deck.Foundation.AppInfo.Version),
         UpdateStatus.Offline => Deck.Resources.Strings.Update_ErrorOffline,
         _ => Deck.Resources.Strings.Update_ErrorServer,
       };

@@ -64,6 +64,8 @@ public class UpdateTests {
         await notifier.CheckAsync(false);
         Assert.Null(Preferences.Shared.AvailableUpdate);
         Assert.Null(notifier.Available);
+        // An answer of Available without a release is stored as up to date, and the menu says so.
+        Assert.Equal(UpdateNotifier.CheckResult(UpdateStatus.UpToDate), UpdateNotifier.CheckResult(UpdateStatus.Available));
     }
 
     [Fact]
