@@ -182,7 +182,7 @@ internal sealed class TerminalWindow : Window
         menu.Items.Add(help);
         foreach (var item in menu.Items.OfType<System.Windows.Controls.MenuItem>())
         {
-            item.Loaded += delegate { Foundation.CompactTitleBar.FitMenuItem(item); };
+            item.Loaded += delegate { CompactTitleBar.FitMenuItem(item); };
         }
 
         return menu;
@@ -385,12 +385,12 @@ internal sealed class TerminalWindow : Window
     {
         try
         {
-            var root = AppInfo.LocalDataFolder;
-            var folder = Path.Combine(root, "Deck Terminal", "WebView2");
+            var dataFolder = AppInfo.LocalDataFolder;
+            var folder = Path.Combine(dataFolder, "Deck Terminal", "WebView2");
             // The "Deck Terminal" WebView2 folder is used when it exists. Otherwise the "Deck"
             // folder is used.
             var environment = await CoreWebView2Environment.CreateAsync(null,
-                Directory.Exists(folder) ? folder : Path.Combine(root, "Deck", "WebView2"));
+                Directory.Exists(folder) ? folder : Path.Combine(dataFolder, "Deck", "WebView2"));
             // The window can close during any await here, so each await is followed by a check
             // before more setup runs.
             if (closing) return;
@@ -526,7 +526,7 @@ internal sealed class TerminalWindow : Window
         // Guid.Parse normalises the key and throws on malformed input, which stops the start.
         string paneKey = Guid.Parse(message.GetProperty("paneKey").GetString() ?? "").ToString();
         var directory = DeckSettings.CheckedFolder(
-            Text(message, "directory") is { Length: > 0 } h ? h : settings.FolderFor(profile));
+            Text(message, "directory") is { Length: > 0 } requested ? requested : settings.FolderFor(profile));
         var bypass = settings.Profiles.TryGetValue(profile, out var chosen) && chosen.BypassPermissions;
         LaunchCommand launch = Profiles.Resolve(profile, message, directory, bypass);
         var cols = Dimension(message, "cols");
@@ -705,8 +705,8 @@ internal sealed class TerminalWindow : Window
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             { FileName = uri.AbsoluteUri, UseShellExecute = true })?.Dispose();
         }
-        catch (Exception error_) when (error_ is IOException or System.ComponentModel.Win32Exception
-            or InvalidOperationException) { error = error_.Message; }
+        catch (Exception exception) when (exception is IOException or System.ComponentModel.Win32Exception
+            or InvalidOperationException) { error = exception.Message; }
         Send(new { type = "openCloudSessionResult", requestId, id, message = error });
     }
 
@@ -876,35 +876,35 @@ internal sealed class TerminalWindow : Window
                 OpenCloudSession(Text(message, "requestId"), Text(message, "id"));
                 return true;
             case "identity":
-                var paneKey = Text(message, "id") ?? "";
+                var paneId = Text(message, "id") ?? "";
                 // A reported session is accepted only for the pane that owns this paneKey, only
                 // for a "chatgpt-" profile, and only as a GUID in "D" form. The GUID is stored in
                 // its normalised ToString form.
-                if (paneInfo.TryGetValue(paneKey, out var known) && known.Key == Text(message, "paneKey") &&
+                if (paneInfo.TryGetValue(paneId, out var known) && known.Key == Text(message, "paneKey") &&
                     known.Profile.StartsWith("chatgpt-", StringComparison.Ordinal) &&
                     Guid.TryParseExact(Text(message, "sessionId"), "D", out var sessionGuid))
                 {
-                    pendingCodex.Remove(paneKey);
-                    nextLookup.Remove(paneKey);
+                    pendingCodex.Remove(paneId);
+                    nextLookup.Remove(paneId);
                     var resolved = known with { SessionId = sessionGuid.ToString(),
                         Name = Text(message, "sessionName") };
-                    paneInfo[paneKey] = resolved;
+                    paneInfo[paneId] = resolved;
                     CacheIdentity(resolved);
                 }
                 return true;
             case "resolveIdentity":
-                var exactKey = Text(message, "id") ?? "";
+                var unresolvedId = Text(message, "id") ?? "";
                 var prefix = Text(message, "prefix") ?? "";
-                if (paneInfo.TryGetValue(exactKey, out var exact) && exact.Key == Text(message, "paneKey") &&
-                    exact.Profile.StartsWith("chatgpt-", StringComparison.Ordinal) && ValidPrefix(prefix))
+                if (paneInfo.TryGetValue(unresolvedId, out var unresolved) && unresolved.Key == Text(message, "paneKey") &&
+                    unresolved.Profile.StartsWith("chatgpt-", StringComparison.Ordinal) && ValidPrefix(prefix))
                 {
                     // The cached identity is removed so the layout stores the prefix instead of an
                     // earlier session id. A lookup runs now unless this pane is still inside its
                     // 10 s retry wait.
-                    pendingCodex[exactKey] = (prefix, Text(message, "sessionName"));
-                    identities.Remove(exact.Key);
+                    pendingCodex[unresolvedId] = (prefix, Text(message, "sessionName"));
+                    identities.Remove(unresolved.Key);
                     if (state.Layout is { } layout) SaveLayout(layout);
-                    if (DateTime.UtcNow >= nextLookup.GetValueOrDefault(exactKey)) _ = ResolveCodexIdentity(exactKey);
+                    if (DateTime.UtcNow >= nextLookup.GetValueOrDefault(unresolvedId)) _ = ResolveCodexIdentity(unresolvedId);
                 }
                 return true;
             case "copy": ClipboardAction(null, Text(message, "text")); return true;
@@ -1044,14 +1044,14 @@ internal sealed class TerminalWindow : Window
             // A restored "chatgpt-new" pane marked untouchedChat keeps its saved id only if that
             // session still exists in the folder. Otherwise the id is removed so a new chat
             // starts.
-            bool untouchedWorkspace = profile == "chatgpt-new" && savedId != null &&
+            bool untouchedChat = profile == "chatgpt-new" && savedId != null &&
                 request.TryGetProperty("untouchedChat", out var untouched) &&
                 untouched.ValueKind == JsonValueKind.True;
             if (profile.StartsWith("chatgpt-", StringComparison.Ordinal) &&
-                (ValidPrefix(prefix) || untouchedWorkspace))
+                (ValidPrefix(prefix) || untouchedChat))
             {
                 var directory = DeckSettings.CheckedFolder(
-                    Text(request, "directory") is { Length: > 0 } h ? h : settings.FolderFor(profile));
+                    Text(request, "directory") is { Length: > 0 } requested ? requested : settings.FolderFor(profile));
                 var sessions = await Task.Run(() => ChatGptSessions.ListAsync(directory, cancellation.Token), cancellation.Token);
                 var mutable = JsonNode.Parse(request.GetRawText())!.AsObject();
                 if (ValidPrefix(prefix))
