@@ -86,10 +86,10 @@ public sealed class UpdateNotifier
         var now = DateTimeOffset.UtcNow;
         // A check is skipped only when one was answered since launch and the last answer is under
         // a day old. A stored time in the future, as after the clock is set back, forces a check.
-        var due = _checkedSinceLaunch &&
+        var answeredRecently = _checkedSinceLaunch &&
           Deck.Foundation.Preferences.Shared.LastUpdateCheck is { } last &&
           (now - last < TimeSpan.FromDays(1) && now >= last);
-        var first = !due;
+        var due = !answeredRecently;
         // The interval is remembered inside CheckAsync once the server answers: a
         // check that fails must not seem to have happened, or a machine that was
         // offline for a whole day would miss the day's release.
@@ -98,7 +98,7 @@ public sealed class UpdateNotifier
           // A build that installs at once keeps checking even with the setting off.
           if (Deck.Foundation.Preferences.Shared.CheckForUpdates || InstallsAtOnce)
           {
-            if (first)
+            if (due)
             {
               await CheckAsync(true, stop);
             }
@@ -252,14 +252,14 @@ public sealed class UpdateNotifier
     {
       return;
     }
-    var stored = Format(update.Version);
+    var version = Format(update.Version);
     // Remember that this version has been answered, on every path that shows it.
-    Deck.Foundation.Preferences.Shared.AnnouncedUpdate = stored;
+    Deck.Foundation.Preferences.Shared.AnnouncedUpdate = version;
     if (update.Critical)
     {
       // The date spaces reminders for a critical release and lets a waiting AnnounceAsync see that
       // it was shown.
-      Deck.Foundation.Preferences.Shared.CriticalUpdateAlert = new Deck.Foundation.UpdateAlert(stored, DateTimeOffset.UtcNow);
+      Deck.Foundation.Preferences.Shared.CriticalUpdateAlert = new Deck.Foundation.UpdateAlert(version, DateTimeOffset.UtcNow);
     }
     // Only one dialogue at a time; the answered state above is still recorded.
     if (_dialog != null)
@@ -272,7 +272,7 @@ public sealed class UpdateNotifier
       // A release without an installer: the lighter prompt, which opens the download instead.
       _dialog = new AlertDialog(
         Deck.Resources.Strings.Update_Title,
-        string.Format(Deck.Resources.Strings.Update_Text, stored, Deck.Foundation.AppInfo.Version),
+        string.Format(Deck.Resources.Strings.Update_Text, version, Deck.Foundation.AppInfo.Version),
         new[] { Deck.Resources.Strings.Update_Download, Deck.Resources.Strings.Update_WhatsNew, Deck.Resources.Strings.Update_Later },
         cancel: 2, defaultButton: 0, title: Deck.Resources.Strings.Update_WindowTitle);
     }
@@ -281,12 +281,12 @@ public sealed class UpdateNotifier
       // A critical release says so in its title.
       _dialog = update.Critical
         ? new AlertDialog(
-            string.Format(Deck.Resources.Strings.Update_CriticalTitle, stored),
+            string.Format(Deck.Resources.Strings.Update_CriticalTitle, version),
             string.Format(Deck.Resources.Strings.Update_CriticalText, Deck.Foundation.AppInfo.Version),
             new[] { Deck.Resources.Strings.Update_Install, Deck.Resources.Strings.Update_WhatsNew, Deck.Resources.Strings.Update_Later },
             cancel: 2, defaultButton: 0, title: Deck.Resources.Strings.Update_WindowTitle)
         : new AlertDialog(
-            string.Format(Deck.Resources.Strings.Update_InstallTitle, stored),
+            string.Format(Deck.Resources.Strings.Update_InstallTitle, version),
             string.Format(Deck.Resources.Strings.Update_InstallText, Deck.Foundation.AppInfo.Version),
             new[] { Deck.Resources.Strings.Update_Install, Deck.Resources.Strings.Update_WhatsNew, Deck.Resources.Strings.Update_Later },
             cancel: 2, defaultButton: 0, title: Deck.Resources.Strings.Update_WindowTitle);
@@ -411,12 +411,12 @@ public sealed class UpdateNotifier
     {
       updateNow.Style = accent;
     }
-    void show()
+    void ShowUpdateNowButton()
     {
       // Visible only while a stored release counts; called again after each check below.
       updateNow.Visibility = Available is null ? Visibility.Collapsed : Visibility.Visible;
     }
-    show();
+    ShowUpdateNowButton();
     updateNow.Click += (_, _) =>
     {
       if (Available is { } update)
@@ -467,7 +467,7 @@ public sealed class UpdateNotifier
         UpdateStatus.Offline => Deck.Resources.Strings.Update_ErrorOffline,
         _ => Deck.Resources.Strings.Update_ErrorServer,
       };
-      show();
+      ShowUpdateNowButton();
       if (check.Status == UpdateStatus.Available)
       {
         Show();
