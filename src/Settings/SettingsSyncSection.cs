@@ -159,9 +159,8 @@ internal static class SettingsSyncSection
     /// <summary>Starts on a folder, after asking where the settings come from if there are any there.</summary>
     private static async Task<bool> StartAsync(FrameworkElement owner, SettingsSyncEngine engine, string folder)
     {
-        var push = true;
-        // A folder with no settings in it goes straight to Enable with push still true, without
-        // asking.
+        var useFolderSettings = true;
+        // A folder with no settings in it goes straight to Enable, without asking.
         if (engine.FolderHasSettings(folder))
         {
             var choice = await new AlertDialog(
@@ -173,10 +172,10 @@ internal static class SettingsSyncSection
             // Cancel returns before Enable, so nothing changes. From the Choose button the new
             // folder is then not remembered either.
             if (choice == 2) return false;
-            push = choice == 0;
+            useFolderSettings = choice == 0;
         }
 
-        engine.Enable(folder, push);
+        engine.Enable(folder, useFolderSettings);
         return true;
     }
 }
