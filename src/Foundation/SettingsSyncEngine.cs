@@ -131,7 +131,7 @@ public sealed class SettingsSyncEngine : IDisposable
         }
     }
 
-    // -- Move --
+    // -- Pull --
 
     /// Reads the folder. Returns true when the settings were applied.
     public bool Read()
@@ -188,7 +188,7 @@ public sealed class SettingsSyncEngine : IDisposable
         return applied;
     }
 
-    // -- Move to --
+    // -- Push --
 
     public void Write()
     {
