@@ -32,7 +32,7 @@ internal static class CodexCloud
             StandardErrorEncoding = Encoding.UTF8,
         };
         foreach (string argument in command.Arguments) start.ArgumentList.Add(argument);
-        using Process proc = Process.Start(start) ?? throw new IOException(Resources.Strings.Error_CloudStart);
+        using Process process = Process.Start(start) ?? throw new IOException(Resources.Strings.Error_CloudStart);
         // Linked to the caller's token, so either the caller cancelling or 25 seconds passing
         // stops the reads and the wait.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
@@ -41,13 +41,13 @@ internal static class CodexCloud
         {
             // Closing stdin means the child gets end-of-input at once instead of waiting on a
             // prompt.
-            proc.StandardInput.Close();
+            process.StandardInput.Close();
             // Both pipes are drained concurrently, so a full stderr buffer cannot stall the child
             // while stdout is being read.
-            Task<string> output = proc.StandardOutput.ReadToEndAsync(timeout.Token);
-            Task<string> errors = proc.StandardError.ReadToEndAsync(timeout.Token);
-            await Task.WhenAll(output, errors, proc.WaitForExitAsync(timeout.Token)).ConfigureAwait(false);
-            if (proc.ExitCode != 0)
+            Task<string> output = process.StandardOutput.ReadToEndAsync(timeout.Token);
+            Task<string> errors = process.StandardError.ReadToEndAsync(timeout.Token);
+            await Task.WhenAll(output, errors, process.WaitForExitAsync(timeout.Token)).ConfigureAwait(false);
+            if (process.ExitCode != 0)
             {
                 string error = await errors;
                 // Words in stderr that suggest an auth failure get the sign-in message;
@@ -55,7 +55,7 @@ internal static class CodexCloud
                 if (new[] { "401", "403", "login", "log in", "sign in", "authenticat", "unauthorized", "forbidden" }
                     .Any(word => error.Contains(word, StringComparison.OrdinalIgnoreCase)))
                     throw new IOException(Resources.Strings.Error_CloudSignIn);
-                throw new IOException(string.Format(Resources.Strings.Error_CloudLoad, proc.ExitCode));
+                throw new IOException(string.Format(Resources.Strings.Error_CloudLoad, process.ExitCode));
             }
             using JsonDocument document = JsonDocument.Parse(await output);
             return ReadPage(document.RootElement);
@@ -74,10 +74,10 @@ internal static class CodexCloud
             // killed.
             try
             {
-                if (!proc.HasExited) proc.Kill(entireProcessTree: true);
+                if (!process.HasExited) process.Kill(entireProcessTree: true);
             }
             catch (InvalidOperationException) { }
-            catch (System.ComponentModel.Win32Exception) when (proc.HasExited) { }
+            catch (System.ComponentModel.Win32Exception) when (process.HasExited) { }
         }
     }
 
@@ -92,24 +92,24 @@ internal static class CodexCloud
             || tasks.ValueKind != JsonValueKind.Array)
             throw new JsonException(Resources.Strings.Error_CloudUnreadable);
 
-        List<CloudSession> memory = [];
+        List<CloudSession> sessions = [];
         foreach (JsonElement task in tasks.EnumerateArray())
         {
             if (task.ValueKind != JsonValueKind.Object) continue;
             string? id = Text(task, "id");
             // Ids must be 1–200 ASCII letters, digits, '-' or '_'.
             if (string.IsNullOrEmpty(id) || id.Length > 200 || !id.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_')) continue;
-            Uri? remote = TaskUrl(Text(task, "url"), id);
-            if (remote is null) continue;
+            Uri? url = TaskUrl(Text(task, "url"), id);
+            if (url is null) continue;
             string label = SessionChoice.Label(Text(task, "title"));
             // A title identical to the id is not shown as a separate label.
-            memory.Add(new CloudSession(id, label == id ? null : label, SessionChoice.Label(Text(task, "status")),
+            sessions.Add(new CloudSession(id, label == id ? null : label, SessionChoice.Label(Text(task, "status")),
                 DateTimeOffset.TryParse(Text(task, "updated_at"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset value) ? value : null,
-                remote));
+                url));
         }
         string? next = Text(data, "cursor");
         // A blank or missing cursor means there are no further pages.
-        return new CloudPage(memory, string.IsNullOrWhiteSpace(next) ? null : next);
+        return new CloudPage(sessions, string.IsNullOrWhiteSpace(next) ? null : next);
     }
 
     private static string? Text(JsonElement root, string property) =>
