@@ -177,12 +177,12 @@ public sealed class CompactTitleBar : Grid
 
         GetWindowRect(hwnd, out var bounds);
         var captionWidth = DefaultCaptionWidth;
-        if (DwmGetWindowAttribute(hwnd, DwmCaptionButtonBounds, out var corner,
-                Marshal.SizeOf<RECT>()) == 0 && corner.Right > corner.Left)
+        if (DwmGetWindowAttribute(hwnd, DwmCaptionButtonBounds, out var buttons,
+                Marshal.SizeOf<RECT>()) == 0 && buttons.Right > buttons.Left)
         {
             // The width runs from the buttons' left edge to the window's right edge. On a 1000 px
             // window with buttons from 793, that is 207 px, which is 138 DIPs at 1.5.
-            captionWidth = Math.Max(0, (bounds.Right - bounds.Left - corner.Left) / scale);
+            captionWidth = Math.Max(0, (bounds.Right - bounds.Left - buttons.Left) / scale);
         }
 
         _captionColumn.Width = new GridLength(captionWidth);
