@@ -160,7 +160,7 @@ internal static class DeckSettingsPanel
         blocks.AddRange(engine is not null ? SettingsSyncSection.Build(panel, engine) : []);
         // The update section; absent in the test harness.
         blocks.AddRange(Deck.Direct.DirectApp.Updates?.SettingsSection() ?? []);
-        foreach (var block in blocks.ToArray()) // a copy of the list
+        foreach (var block in blocks)
         {
             // Entries may be null; they are skipped.
             if (block is not null) panel.Children.Add(block);
@@ -237,13 +237,13 @@ internal static class DeckSettingsPanel
         }
         blocks.Add(SettingsKit.Footer(Resources.Strings.Assistant_Note));
 
-        var panelResult = SettingsKit.Page(SectionTitle(section), [.. blocks]);
+        var page = SettingsKit.Page(SectionTitle(section), [.. blocks]);
         // Guarded so a page with no children or a non-FrameworkElement first child is left alone.
-        if (panelResult.Children.Count > 0 && panelResult.Children[0] is FrameworkElement first)
+        if (page.Children.Count > 0 && page.Children[0] is FrameworkElement first)
         {
             first.Margin = new Thickness(2, 0, 0, 6);
         }
-        return panelResult;
+        return page;
     }
 
     /// The settings with one assistant profile replaced.
@@ -296,7 +296,7 @@ internal static class DeckSettingsPanel
         // The last accepted value; unchanged text is neither checked nor saved again.
         var saved = value;
         // Checks and normalizes the typed folder, then saves it; a bad folder shows its message.
-        void bind()
+        void Commit()
         {
             var text = field.Text.Trim();
             // Typing back the saved value clears any error shown for an earlier attempt.
@@ -322,12 +322,12 @@ internal static class DeckSettingsPanel
                 error.Visibility = Visibility.Visible;
             }
         }
-        field.LostKeyboardFocus += (_, _) => bind();
+        field.LostKeyboardFocus += (_, _) => Commit();
         field.KeyDown += (_, key) =>
         {
             if (key.Key == System.Windows.Input.Key.Enter)
             {
-                bind();
+                Commit();
                 // Marked handled so Enter goes no further once the folder is committed.
                 key.Handled = true;
             }
@@ -344,7 +344,7 @@ internal static class DeckSettingsPanel
             {
                 // A picked folder is checked and saved through the same path as typed text.
                 field.Text = folder;
-                bind();
+                Commit();
             }
         });
         return (SettingsKit.Row(title, note, SettingsKit.Buttons(field, buttons)), error);
