@@ -83,7 +83,7 @@ internal sealed record DeckSettings
 internal sealed partial class DeckState : IDisposable
 {
     private static readonly string Root = Path.Combine(AppInfo.LocalDataFolder, "Deck");
-    private static readonly string Windows = Path.Combine(Root, "Workspaces");
+    private static readonly string Workspaces = Path.Combine(Root, "Workspaces");
     internal static string SettingsFile => Path.Combine(AppInfo.SettingsFolder, "settings.json");
     private readonly FileStream lease;
     private readonly string layoutPath;
@@ -97,7 +97,7 @@ internal sealed partial class DeckState : IDisposable
     /// </summary>
     private DeckState(string id)
     {
-        layoutPath = Path.Combine(Windows, id + ".json");
+        layoutPath = Path.Combine(Workspaces, id + ".json");
         lease = new(Path.ChangeExtension(layoutPath, ".lock"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
         try
         {
@@ -137,7 +137,7 @@ internal sealed partial class DeckState : IDisposable
     /// </summary>
     internal static List<DeckState> OpenForLaunch()
     {
-        Directory.CreateDirectory(Windows);
+        Directory.CreateDirectory(Workspaces);
         using Mutex allocation = new(false, "Local\\Deck-WorkspaceAllocation-v1");
         // An abandoned mutex is still acquired by this thread, so allocation continues.
         try { allocation.WaitOne(); }
@@ -146,7 +146,7 @@ internal sealed partial class DeckState : IDisposable
         try
         {
             bool busy = false;
-            foreach (string lockFile in Directory.GetFiles(Windows, "*.lock"))
+            foreach (string lockFile in Directory.GetFiles(Workspaces, "*.lock"))
             {
                 // Low word 32 or 33 is a Win32 sharing or lock violation: another instance holds
                 // that workspace.
@@ -162,7 +162,7 @@ internal sealed partial class DeckState : IDisposable
             if (!busy)
             {
                 // Only files named by an "N"-format GUID are workspaces, opened oldest first.
-                foreach (string file in Directory.GetFiles(Windows, "*.json").OrderBy(File.GetCreationTimeUtc))
+                foreach (string file in Directory.GetFiles(Workspaces, "*.json").OrderBy(File.GetCreationTimeUtc))
                 {
                     string id = Path.GetFileNameWithoutExtension(file);
                     if (Guid.TryParseExact(id, "N", out _)) states.Add(new DeckState(id));
