@@ -92,7 +92,7 @@ internal static class ConPty
     {
         StringBuilder command = new(Quote(executable));
         // Every argument is quoted. A null entry throws even though the list allows nulls.
-        foreach (string? argument in arguments) command.Append(' ').Append(Quote(argument)!);
+        foreach (string? argument in arguments) command.Append(' ').Append(Quote(argument));
         SafeFileHandle? inputRead = null, inputWrite = null, outputRead = null, outputWrite = null;
         SafeFileHandle? processHandle = null, job = null;
         nint console = nint.Zero;
@@ -182,7 +182,7 @@ internal static class ConPty
     /// the closing quote. Examples: empty becomes "", a\"b becomes "a\\\"b", and C:\my dir\ becomes
     /// "C:\my dir\\".
     /// </summary>
-    private static string? Quote(string? argument)
+    private static string Quote(string? argument)
     {
         ArgumentNullException.ThrowIfNull(argument);
         if (argument.Contains('\0')) throw new ArgumentException("A process argument contains a null character.");
