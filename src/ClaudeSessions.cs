@@ -34,10 +34,10 @@ static class ClaudeSessions
 
         // `where` only sees PATH and its .exe fallback. Claude's own standalone
         // installer puts the executable here without changing PATH.
-        var installer = Path.Combine(
+        var standalone = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             ".local", "bin", "claude.exe");
-        var file = Profiles.Find("claude.exe", [installer]) ??
+        var file = Profiles.Find("claude.exe", [standalone]) ??
             throw new FileNotFoundException(Strings.Error_ClaudeMissing);
         var requested = Text(request, "sessionId");
         // The cloud picker applies only to a resume with no session id; it ignores any id lookup.
